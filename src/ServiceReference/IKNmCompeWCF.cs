@@ -16,6 +16,7 @@ namespace KNmCompeBD.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmCompeWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmCompeWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmCompeWCF/AS_GetParams", ReplyAction="http://kactus/IKNmCompeWCF/AS_GetParamsResponse")]
