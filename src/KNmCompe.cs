@@ -32,15 +32,16 @@ namespace KNmCompeBD
         }
         
         /// <summary>
-        /// On a communication failure or timeout it reconnects, logs in again and resends the same
-        /// delta once; a second failure on the retry is not caught here and reaches the caller as
-        /// is.
+        /// On a communication failure or timeout it reconnects and logs in again. It resends the
+        /// same delta once only when the channel had already faulted, so the delta never left;
+        /// otherwise the server may have applied it, and a COMException with the session-expired
+        /// message is raised instead. A second failure on the retry is not caught here and reaches
+        /// the caller as is.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             object result;
             object result2;
-            object result3;
             try
             {                
                 result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -55,23 +56,21 @@ namespace KNmCompeBD
 	        {                
                 throw new System.Runtime.InteropServices.COMException(e.Message);
             }        
-            catch(System.ServiceModel.CommunicationException)
+            catch(System.ServiceModel.CommunicationException e)
 	        {
                 InicializaServer();
+                if ((e is System.ServiceModel.CommunicationObjectFaultedException) == false)
+                    throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
                 result2 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (result2 == null)
                 	return System.DBNull.Value;
                 else
                 	return result2;
             }           
-            catch(System.TimeoutException)
+            catch(System.TimeoutException e)
 	        {
                 InicializaServer();                
-                result3 = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result3 == null)
-                	return System.DBNull.Value;
-                else
-                	return result3;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
             }
             catch(Exception ex)
             {
@@ -482,9 +481,9 @@ namespace KNmCompeBD
         }
 
         /// <summary>
-        /// Communication failures and timeouts reconnect, log in again and rerun the statement
-        /// once; a statement that actually reached the server before the failure may therefore run
-        /// twice.
+        /// Communication failures and timeouts reconnect and log in again. The statement is rerun
+        /// once only when the channel had already faulted, so it never left; otherwise it may have
+        /// run on the server, and a COMException with the session-expired message is raised instead.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -500,23 +499,21 @@ namespace KNmCompeBD
 	        {                
                 throw new System.Runtime.InteropServices.COMException(e.Message);
             }            
-            catch(System.ServiceModel.CommunicationException)
+            catch(System.ServiceModel.CommunicationException e)
 	        {   
                 InicializaServer();                
+                if ((e is System.ServiceModel.CommunicationObjectFaultedException) == false)
+                    throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
                 object[] array = (object[])pDataIN;
                 object[] errayOut;
                 int result = this.com.EjecutarSQL(array, out errayOut, out pStError);
                 pDataOUT = errayOut;
                 return result;
             }                        
-            catch(System.TimeoutException)
+            catch(System.TimeoutException e)
 	        {
                 InicializaServer();                
-                object[] array = (object[])pDataIN;
-                object[] errayOut;
-                int result = this.com.EjecutarSQL(array, out errayOut, out pStError);
-                pDataOUT = errayOut;
-                return result;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
             }
             catch(Exception ex)
             {
@@ -544,7 +541,8 @@ namespace KNmCompeBD
         {
             g_valueA = valueA;
             g_valueB = valueB;            
-            // Replaces the channel without closing the previous one.
+            // Aborts the previous channel, which may be broken, before replacing it.
+            ((System.ServiceModel.ICommunicationObject)this.com)?.Abort();
             this.com = new ServiceWrapper<ServiceReference.IKNmCompeWCF>(valueA, valueB).Channel;
         }
 

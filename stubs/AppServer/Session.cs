@@ -121,6 +121,7 @@ namespace AppServer
         public int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError)
         {
             LoggedIn();
+            Console.WriteLine("EjecutarSQL " + string.Join(", ", pDataIN ?? new object[0]) + " (" + user + ")");
             pDataOUT = pDataIN;
             pStError = "";
             return pDataIN?.Length ?? 0;

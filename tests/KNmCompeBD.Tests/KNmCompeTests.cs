@@ -254,19 +254,48 @@ namespace KNmCompeBD.Tests
             object parameters = DBNull.Value;
             Action[] calls =
             {
-                () => compe.AS_ApplyUpdates("dspNomina", "uno", 0, out int errorCount, ref ownerData),
                 () => compe.AS_GetRecords("dspNomina", -1, out int recsOut, 0, null, ref parameters, ref ownerData),
                 () => compe.AS_DataRequest("dspNomina", DBNull.Value),
                 () => compe.AS_GetProviderNames(),
                 () => compe.AS_GetParams("dspNomina", ref ownerData),
                 () => compe.AS_RowRequest("dspNomina", "fila", 1, ref ownerData),
-                () => compe.EjecutarSQL(new object[] { "SELECT 1" }, out object dataOut, out string error),
             };
             foreach (Action call in calls)
             {
                 Restart();
                 call();
             }
+            // These two are resent only when the channel had already faulted, so nothing was sent.
+            Action[] writes =
+            {
+                () => compe.AS_ApplyUpdates("dspNomina", "uno", 0, out int errorCount, ref ownerData),
+                () => compe.EjecutarSQL(new object[] { "SELECT 1" }, out object dataOut, out string error),
+            };
+            foreach (Action call in writes)
+            {
+                Restart();
+                Assert.EndsWith(Expired, Assert.Throws<COMException>(call).Message);
+                call();
+                Restart();
+                for (int i = 0; i < 2; i++)
+                    Assert.Throws<COMException>(() => compe.GenerarRMT(new object[] { "a" }));
+                call();
+            }
+        }
+
+        [Fact]
+        public void AS_ApplyUpdatesAndEjecutarSQLAreNotResentWhenTheReplyIsLost()
+        {
+            Login("ana");
+            // A reply over the client's 64 KB quota is lost after the server has run the call.
+            string big = new string('x', 70000);
+            object ownerData = big;
+            Assert.EndsWith(Expired, Assert.Throws<COMException>(() => compe.AS_ApplyUpdates("dspNomina", "uno", 0, out int errorCount, ref ownerData)).Message);
+            object parameters = DBNull.Value;
+            ownerData = null;
+            Assert.Equal(new object[] { "uno" }, compe.AS_GetRecords("dspNomina", -1, out int recsOut, 0, null, ref parameters, ref ownerData));
+            string output = ConsoleOf(() => Assert.EndsWith(Expired, Assert.Throws<COMException>(() => compe.EjecutarSQL(new object[] { big }, out object dataOut, out string error)).Message));
+            Assert.Single(output.Split('\n'), line => line.StartsWith("EjecutarSQL"));
         }
 
         [Fact]
