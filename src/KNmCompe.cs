@@ -19,8 +19,8 @@ namespace KNmCompeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         /// <summary>
         /// User-facing text appended to COM errors for timeouts and for failures that are not
         /// retried, telling the user the session expired.
@@ -529,7 +529,7 @@ namespace KNmCompeBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -537,13 +537,13 @@ namespace KNmCompeBD
             
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;            
+            g_host = host;
+            g_port = port;            
             // Aborts the previous channel, which may be broken, before replacing it.
             ((System.ServiceModel.ICommunicationObject)this.com)?.Abort();
-            this.com = new ServiceWrapper<ServiceReference.IKNmCompeWCF>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<ServiceReference.IKNmCompeWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
