@@ -285,9 +285,9 @@ namespace KNmCompeBD
             {
                 this.g_data_in = p_data_in;
                 object[] array = (object[])p_data_in;
-                object[] ooutput;
-                int result = this.com.ProgramLogin(array, out ooutput, out p_txtError);
-                p_data_out = ooutput;
+                object[] arrayOut;
+                int result = this.com.ProgramLogin(array, out arrayOut, out p_txtError);
+                p_data_out = arrayOut;
                 return result;
             }
             catch(System.ServiceModel.FaultException e)
@@ -407,9 +407,9 @@ namespace KNmCompeBD
             try
             {
                 object[] array = (object[])pArrPrograma;
-                object[] joutput;                
-                this.com.BuscarPathProgramaArreglo(array, pStParams, pStTipUsua, pStCodUsua, out joutput);
-                pDataOUT = joutput;
+                object[] arrayOut;                
+                this.com.BuscarPathProgramaArreglo(array, pStParams, pStTipUsua, pStCodUsua, out arrayOut);
+                pDataOUT = arrayOut;
             }
             catch(System.ServiceModel.FaultException e)
 	        {
@@ -490,9 +490,9 @@ namespace KNmCompeBD
             try
             {                
                 object[] array = (object[])pDataIN;
-                object[] errayOut;
-                int result = this.com.EjecutarSQL(array, out errayOut, out pStError);
-                pDataOUT = errayOut;
+                object[] arrayOut;
+                int result = this.com.EjecutarSQL(array, out arrayOut, out pStError);
+                pDataOUT = arrayOut;
                 return result;
             }
             catch(System.ServiceModel.FaultException e)
@@ -505,9 +505,9 @@ namespace KNmCompeBD
                 if ((e is System.ServiceModel.CommunicationObjectFaultedException) == false)
                     throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
                 object[] array = (object[])pDataIN;
-                object[] errayOut;
-                int result = this.com.EjecutarSQL(array, out errayOut, out pStError);
-                pDataOUT = errayOut;
+                object[] arrayOut;
+                int result = this.com.EjecutarSQL(array, out arrayOut, out pStError);
+                pDataOUT = arrayOut;
                 return result;
             }                        
             catch(System.TimeoutException e)
