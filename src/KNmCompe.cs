@@ -434,8 +434,7 @@ namespace KNmCompeBD
             try
             {
                 object[] array = (object[])pDataIN;
-                int result = this.com.GenerarRMT(array);
-                return result;
+                return this.com.GenerarRMT(array);
             }
             catch(System.ServiceModel.FaultException e)
 	        {
