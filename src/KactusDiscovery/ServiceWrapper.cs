@@ -3,7 +3,7 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Makes the channel for contract T to the application server at host, port,
+    /// Makes the channel for contract T to the application server at the given host and port,
     /// over net.tcp, which gives the session that the contract requires.
     /// </summary>
     public class ServiceWrapper<T>
